@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BabyChat
+{
+    public partial class App : Application
+    {
+    }
+}
