@@ -146,7 +146,7 @@ namespace BabyChat
             if (string.IsNullOrEmpty(placeId)) { GameName = "ROBLOX"; return; }
             try
             {
-                string url = $"https://www.roblox.com/games/{placeId}/";
+                string url = $"{Environment.GetEnvironmentVariable("BABYCHAT_ROBLOX_URL") ?? "https://www.roblox.com"}/games/{placeId}/";
                 string html = await _client.GetStringAsync(url);
                 
                 // Ищем h1 с классом game-name. Название часто в атрибуте title или в тексте
@@ -182,7 +182,7 @@ namespace BabyChat
         {
             try
             {
-                string url = $"https://users.roblox.com/v1/users/{userId}";
+                string url = $"{Environment.GetEnvironmentVariable("BABYCHAT_USERS_URL") ?? "https://users.roblox.com"}/v1/users/{userId}";
                 string json = await _client.GetStringAsync(url);
                 using (JsonDocument doc = JsonDocument.Parse(json))
                 {

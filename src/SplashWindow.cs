@@ -96,6 +96,7 @@ namespace BabyChat
                         // Leaves the title on screen for one second before the splash hides.
                         await Task.Delay(1000);
                         await OpenChatAndWait(username);
+                        _monitor.Reset();
                         
                         Dispatcher.Invoke(() => {
                             this.Show();
