@@ -20,7 +20,7 @@ namespace BabyChat
         /// <summary>
         /// The relay receives this as a Bearer token on every request, both sends and polls.
         /// </summary>
-        private const string API_CHAT_URL = "https://chat-proxy.example/chat";
+        private static readonly string API_CHAT_URL = Environment.GetEnvironmentVariable("BABYCHAT_CHAT_URL") ?? "https://chat-proxy.example/chat";
         private const string API_TOKEN = "YOUR_API_TOKEN";
         private const int COOLDOWN_SECONDS = 5;
         private const int MAX_MESSAGE_LENGTH = 250;
