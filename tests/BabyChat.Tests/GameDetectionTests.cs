@@ -75,24 +75,16 @@ namespace BabyChat.Tests
             Assert.Equal((true, "4", "job-4", "5", true), result);
         }
 
-        [Fact]
-        public async Task ReadsAPartlyWrittenFileWithRegexes()
+        [Theory]
+        [InlineData("{\"LastPlaceId\":\"123\",\"UserId\":45,\"GameInstanceId\":\"abc-def\",\"Other\":", "abc-def")]
+        [InlineData("{\"LastPlaceId\":123,\"UserId\":45,\"Other\":true}", "")]
+        public async Task ReadsAPartlyWrittenFileAndAFileWithoutServer(string content, string jobId)
         {
-            Write("memProfStorage1.json", "{\"LastPlaceId\":\"123\",\"UserId\":45,\"GameInstanceId\":\"abc-def\",\"Other\":");
+            Write("memProfStorage1.json", content);
 
             var result = await new RobloxMonitor().ReadCurrentGameData();
 
-            Assert.Equal((true, "123", "abc-def", "45", true), result);
-        }
-
-        [Fact]
-        public async Task GivesAnEmptyJobIdWhenNotYetInAGame()
-        {
-            Write("memProfStorage1.json", "{\"LastPlaceId\":123,\"UserId\":45,\"Other\":true}");
-
-            var result = await new RobloxMonitor().ReadCurrentGameData();
-
-            Assert.Equal((true, "123", "", "45", true), result);
+            Assert.Equal((true, "123", jobId, "45", true), result);
         }
 
         [Fact]
