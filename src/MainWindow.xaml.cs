@@ -385,9 +385,11 @@ namespace BabyChat
             InputText.Clear();
             UpdateCharCounter();
             // Your own message is echoed locally. Replies in the send's response are added as
-            // incoming lines, the same as when polling.
+            // incoming lines, the same as when polling. If the relay does not take the message, a
+            // warning says so.
             AddFormattedLine(txt, true);
-            await ApiCall(txt);
+            if (!await ApiCall(txt))
+                MessageBox.Show("Сообщение не отправлено. Проверьте подключение.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         private void AddFormattedLine(string messageText, bool isMe)
@@ -503,8 +505,9 @@ namespace BabyChat
             }
         }
 
-        private async Task ApiCall(string msg = "")
+        private async Task<bool> ApiCall(string msg = "")
         {
+            bool sent = false;
             try
             {
                 // An empty msg is sent as the "POLLING" message. A user id that cannot be parsed
@@ -526,6 +529,7 @@ namespace BabyChat
                 request.Content = content;
 
                 var response = await _client.SendAsync(request);
+                sent = response.IsSuccessStatusCode;
                 if (response.IsSuccessStatusCode)
                 {
                     string respString = await response.Content.ReadAsStringAsync();
@@ -578,9 +582,11 @@ namespace BabyChat
             }
             catch (Exception ex)
             {
-                // Every error is swallowed here so that the polling loop keeps running.
+                // Every error is swallowed here so that the polling loop keeps running. A send
+                // learns from the result whether the relay took the message.
                 System.Console.WriteLine("API Error: " + ex.Message);
             }
+            return sent;
         }
 
         private async void PollMessages()

@@ -100,10 +100,11 @@ namespace BabyChat
                         catch
                         {
                             // If the JSON fails to parse, for example a partly written file,
-                            // regexes extract the ids. Quotes around the numbers are optional.
+                            // regexes extract the ids. Quotes around the numbers are optional; the
+                            // server id must open with a quote, so a null there is not taken.
                             var mP = Regex.Match(content, "\"LastPlaceId\":\"?(\\d+)\"?");
                             var mU = Regex.Match(content, "\"UserId\":\"?(\\d+)\"?");
-                            var mJ = Regex.Match(content, "\"GameInstanceId\":\"?([^\"]+)\"?");
+                            var mJ = Regex.Match(content, "\"GameInstanceId\":\"([^\"]+)\"?");
                             if (mP.Success) localP = mP.Groups[1].Value;
                             if (mU.Success) localU = mU.Groups[1].Value;
                             if (mJ.Success) localJ = mJ.Groups[1].Value;
