@@ -610,7 +610,6 @@ namespace BabyChat
 
         private void ResizeThumb_DragDelta(object sender, System.Windows.Controls.Primitives.DragDeltaEventArgs e)
         {
-            var thumb = sender as System.Windows.Controls.Primitives.Thumb;
             // The size is clamped to the minimum. Each dimension grows only while the window's
             // right or bottom edge stays on the primary screen. For example, with Left = 1600 on a
             // 1920-wide screen, the width stops at 320. A step that would cross the edge leaves
