@@ -117,7 +117,6 @@ namespace BabyChat
                             pId = localP; uId = localU; jId = localJ ?? ""; parsedContentUsed = content;
                             break;
                         }
-                        localP = null; localU = null; localJ = null;
                     }
                     catch { }
                 }
@@ -131,7 +130,7 @@ namespace BabyChat
                 // place and user with a new GameInstanceId gives true.
                 bool dataChanged = (pId != PlaceId || uId != UserId || jId != JobId);
                 _lastFileContent = parsedContentUsed;
-                PlaceId = pId; UserId = uId; JobId = jId ?? "";
+                PlaceId = pId; UserId = uId; JobId = jId;
                 return (true, PlaceId, JobId, UserId, dataChanged);
             }
             catch (Exception ex)
