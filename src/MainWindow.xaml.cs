@@ -530,7 +530,7 @@ namespace BabyChat
 
                 var response = await _client.SendAsync(request);
                 sent = response.IsSuccessStatusCode;
-                if (response.IsSuccessStatusCode)
+                if (sent)
                 {
                     string respString = await response.Content.ReadAsStringAsync();
                     using var doc = JsonDocument.Parse(respString);
@@ -584,7 +584,7 @@ namespace BabyChat
             {
                 // Every error is swallowed here so that the polling loop keeps running. A send
                 // learns from the result whether the relay took the message.
-                System.Console.WriteLine("API Error: " + ex.Message);
+                Console.WriteLine("API Error: " + ex.Message);
             }
             return sent;
         }
